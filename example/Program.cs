@@ -14,8 +14,9 @@ class Program
         Console.WriteLine("GDEDataManager.Init: " + GDEDataManager.Init(false));
         Console.WriteLine("Game data: " + GDEDataManager.Data?.ToString(Formatting.None));
         Mod_StatChangeMod.LoadFile();
-        foreach (var item in Mod_StatChangeMod.Main?.Main ?? new System.Collections.Generic.List<Mod_StatChange_Script_Item>())
-            Console.WriteLine("StatChange: " + item.UseKey + " = " + item.Value);
+        if (Mod_StatChangeMod.Main != null)
+            foreach (var item in Mod_StatChangeMod.Main.Main)
+                Console.WriteLine("StatChange: " + item.UseKey + " = " + item.Value);
         new FieldSystem().SendMessage("Start");
         Console.WriteLine("Player RunSpeed: " + FieldSystem.instance.Playercontrol.RunSpeed);
 
