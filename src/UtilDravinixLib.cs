@@ -92,6 +92,7 @@ namespace UtilDravinixLib
                 if (!ChangeJson.Value)
                     return true;
                 var path = Paths.PluginPath+@"\UtilDravinixLib\_data\StatChange.xml";
+                var loaded = false;
                 try
                 {
                     if (File.Exists(path))
@@ -103,10 +104,12 @@ namespace UtilDravinixLib
                         try
                         {
                             Mod_StatChangeMod.Main = (Mod_StatChange_Script_Main)Mod_StatChangeMod.serializer.Deserialize(fs);
+                            loaded = true;
                             fs.Close();
                         }
-                        catch
+                        catch (Exception e)
                         {
+                            Debug.LogError(e);
                             fs.Close();
                         }
 
@@ -114,9 +117,8 @@ namespace UtilDravinixLib
                 }
                 catch
                 { }
-                // Returning false skips the game's LoadFile even when the merged file is missing
-                // or fails to parse; Main is then left as it was.
-                return false;
+                // The game's own LoadFile runs when the merged file is missing or fails to parse.
+                return !loaded;
             }
         }
 
@@ -203,7 +205,8 @@ namespace UtilDravinixLib
                 {
                     FileInfo fileInfo = filesqueue.Dequeue();
                     XmlDocument xmlDocument = new XmlDocument();
-                    xmlDocument.Load(File.OpenText(fileInfo.FullName));
+                    using (var reader = File.OpenText(fileInfo.FullName))
+                        xmlDocument.Load(reader);
                     // The first file's whole document becomes the output template.
                     JObject jObject = (JObject)JToken.Parse(JsonConvert.SerializeXmlNode(xmlDocument));
                     if (flag)
@@ -211,10 +214,10 @@ namespace UtilDravinixLib
                         jO = jObject;
                         flag = false;
                     }
-                    // The item element must map to a JSON array, which SerializeXmlNode produces
-                    // only for repeated elements; otherwise the cast throws and nothing is
-                    // written.
-                    JArray jArray = (JArray)jObject["Mod_StatChange_Script_Main"]["Main"]["Mod_StatChange_Script_Item"];
+                    // SerializeXmlNode gives an array only for repeated elements, so a single item
+                    // is put in one.
+                    JToken items = jObject["Mod_StatChange_Script_Main"]["Main"]["Mod_StatChange_Script_Item"];
+                    JArray jArray = items as JArray ?? new JArray(items);
                     if (flag2)
                     {
                         jA = jArray;
@@ -279,7 +282,9 @@ namespace UtilDravinixLib
             {
                 FileInfo f = filesqueue.Dequeue();
                 Debug.Log("正在合并文件" + f.Name);
-                JObject ja = (JObject)JToken.ReadFrom(new JsonTextReader(File.OpenText(f.FullName)));
+                JObject ja;
+                using (var reader = new JsonTextReader(File.OpenText(f.FullName)))
+                    ja = (JObject)JToken.ReadFrom(reader);
                 if (_add)
                 {
                     pg.Merge(ja, new JsonMergeSettings
@@ -314,7 +319,9 @@ namespace UtilDravinixLib
             }
             try
             {
-                JObject pg = (JObject)JToken.ReadFrom(new JsonTextReader(File.OpenText(path_g)));
+                JObject pg;
+                using (var reader = new JsonTextReader(File.OpenText(path_g)))
+                    pg = (JObject)JToken.ReadFrom(reader);
 
                 // Additions are appended with Union, then Replacements overwrite by array index.
                 JObject pg_mid = CombineJson(pg, path_add, false);

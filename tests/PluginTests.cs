@@ -19,7 +19,7 @@ public class PluginTests : IDisposable
         var game = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         Directory.CreateDirectory(Path.Combine(game, "StreamingAssets"));
         Directory.SetCurrentDirectory(game);
-        // Written once: the plug-in leaves the game's gdata.json open.
+        // The game's own data, the same for every test.
         Write("StreamingAssets/gdata.json", "{\"A\":{\"list\":[1,2]}}");
     }
 
@@ -112,23 +112,25 @@ public class PluginTests : IDisposable
     {
         Write(Statchange + "one.xml", Items("A", "B"));
         Write(Statchange + "two.txt", Items("B", "C"));
+        Write(Statchange + "three.xml", Items("D"));
         Write("StreamingAssets/StatChange.xml", Items("Own"));
         Awake();
-        Assert.Equal(new[] { "A", "B", "C" }, LoadedKeys());
+        Assert.Equal(new[] { "A", "B", "C", "D" }, LoadedKeys());
     }
 
     [Theory]
     [InlineData(0)]
     [InlineData(1)]
-    public void StatChange_SingleFileIsCopied_EmptyFolderWritesNothing(int files)
+    public void StatChange_SingleFileIsCopied_EmptyFolderLeavesTheGamesOwn(int files)
     {
-        // One item only: merging would fail on it, copying does not.
         var text = Items("A");
         if (files == 1)
             Write(Statchange + "only.xml", text);
+        Write("StreamingAssets/StatChange.xml", Items("Own"));
         Awake();
         var merged = Lib + "_data/StatChange.xml";
         Assert.Equal(files == 1 ? text : null, File.Exists(merged) ? File.ReadAllText(merged) : null);
+        Assert.Equal(new[] { files == 1 ? "A" : "Own" }, LoadedKeys());
     }
 
     [Theory]
