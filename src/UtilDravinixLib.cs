@@ -198,8 +198,8 @@ namespace UtilDravinixLib
                 }
                 JObject jO = new JObject();
                 JArray jA = new JArray();
-                bool flag = true;
-                bool flag2 = true;
+                bool isFirstDocument = true;
+                bool isFirstItems = true;
                 Dictionary<string, JObject> dictionary = new Dictionary<string, JObject>();
                 while (filesqueue.Count > 0)
                 {
@@ -209,19 +209,19 @@ namespace UtilDravinixLib
                         xmlDocument.Load(reader);
                     // The first file's whole document becomes the output template.
                     JObject jObject = (JObject)JToken.Parse(JsonConvert.SerializeXmlNode(xmlDocument));
-                    if (flag)
+                    if (isFirstDocument)
                     {
                         jO = jObject;
-                        flag = false;
+                        isFirstDocument = false;
                     }
                     // SerializeXmlNode gives an array only for repeated elements, so a single item
                     // is put in one.
                     JToken items = jObject["Mod_StatChange_Script_Main"]["Main"]["Mod_StatChange_Script_Item"];
                     JArray jArray = items as JArray ?? new JArray(items);
-                    if (flag2)
+                    if (isFirstItems)
                     {
                         jA = jArray;
-                        flag2 = false;
+                        isFirstItems = false;
                     }
                     for (int j = 0; j < jArray.Count; j++)
                     {
@@ -236,18 +236,18 @@ namespace UtilDravinixLib
                 }
                 foreach (KeyValuePair<string, JObject> keyValuePair in dictionary)
                 {
-                    bool flag3 = true;
+                    bool isNewKey = true;
                     for (int j = 0; j < jA.Count; j++)
                     {
                         // prevent same UseKeys
                         if (keyValuePair.Key.Equals(jA[j]["UseKey"].ToString()))
                         {
-                            flag3 = false;
+                            isNewKey = false;
                         }
                     }
                     // Keys already in the first file's array are skipped, so only items from other
                     // files are appended.
-                    if (flag3)
+                    if (isNewKey)
                     {
                         jA.Add(keyValuePair.Value);
                     }
