@@ -200,7 +200,7 @@ namespace UtilDravinixLib
                 JArray jA = new JArray();
                 bool isFirstDocument = true;
                 bool isFirstItems = true;
-                Dictionary<string, JObject> dictionary = new Dictionary<string, JObject>();
+                Dictionary<string, JObject> itemsByKey = new Dictionary<string, JObject>();
                 while (filesqueue.Count > 0)
                 {
                     FileInfo fileInfo = filesqueue.Dequeue();
@@ -226,15 +226,15 @@ namespace UtilDravinixLib
                     for (int j = 0; j < jArray.Count; j++)
                     {
                         // new stats which does not exist in original files
-                        if (!dictionary.ContainsKey(jArray[j]["UseKey"].ToString()))
+                        if (!itemsByKey.ContainsKey(jArray[j]["UseKey"].ToString()))
                         {
                             // The first file that declares a UseKey wins; later duplicates are
                             // dropped.
-                            dictionary.Add(jArray[j]["UseKey"].ToString(), (JObject)jArray[j]);
+                            itemsByKey.Add(jArray[j]["UseKey"].ToString(), (JObject)jArray[j]);
                         }
                     }
                 }
-                foreach (KeyValuePair<string, JObject> keyValuePair in dictionary)
+                foreach (KeyValuePair<string, JObject> keyValuePair in itemsByKey)
                 {
                     bool isNewKey = true;
                     for (int j = 0; j < jA.Count; j++)
@@ -253,8 +253,8 @@ namespace UtilDravinixLib
                     }
                 }
                 jO["Mod_StatChange_Script_Main"]["Main"]["Mod_StatChange_Script_Item"] = jA;
-                XmlDocument xmlDocument2 = JsonConvert.DeserializeXmlNode(jO.ToString());
-                xmlDocument2.Save(finalp);
+                XmlDocument mergedDocument = JsonConvert.DeserializeXmlNode(jO.ToString());
+                mergedDocument.Save(finalp);
             }
             catch (Exception e)
             {
