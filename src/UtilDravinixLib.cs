@@ -269,7 +269,7 @@ namespace UtilDravinixLib
         /// and later values override earlier ones. With base [a,b] and file [c], Union gives
         /// [a,b,c] and Merge gives [c,b], merging by index.
         /// </summary>
-        private static JObject CombineJson(JObject pg, string path, bool _add)
+        private static JObject CombineJson(JObject pg, string path, bool mergeByIndex)
         {
             DirectoryInfo dir = new DirectoryInfo(path);
             Queue<FileInfo> filesqueue = new Queue<FileInfo>();
@@ -285,7 +285,7 @@ namespace UtilDravinixLib
                 JObject ja;
                 using (var reader = new JsonTextReader(File.OpenText(f.FullName)))
                     ja = (JObject)JToken.ReadFrom(reader);
-                if (_add)
+                if (mergeByIndex)
                 {
                     pg.Merge(ja, new JsonMergeSettings
                     {
