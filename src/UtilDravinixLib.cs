@@ -97,9 +97,8 @@ namespace UtilDravinixLib
                 {
                     if (File.Exists(path))
                     {
-                        FileStream fs = null;
                         Mod_StatChangeMod.serializer = new XmlSerializer(typeof(Mod_StatChange_Script_Main));
-                        fs = new FileStream(path, FileMode.Open);
+                        FileStream fs = new FileStream(path, FileMode.Open);
 
                         try
                         {
